@@ -1,0 +1,16 @@
+using System.Configuration.Install;
+
+namespace AutoCadPluginInstaller
+{
+    /// <summary>
+    /// Holds no state or members; constructing it has no effect.
+    /// </summary>
+    public class Main
+    {
+        public Main()
+        {
+        }
+
+        
+    }
+}
