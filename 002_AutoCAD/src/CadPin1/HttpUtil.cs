@@ -1,4 +1,3 @@
-using Autodesk.AutoCAD.BoundaryRepresentation;
 using MultipartDataMediaFormatter.Infrastructure;
 using Newtonsoft.Json;
 using System;

@@ -4,13 +4,11 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
-using AutoCAD.Common.TransformParts;
 using AutoCAD.Service.Data;
 using Newtonsoft.Json;
 using Autodesk.AutoCAD.Colors;
-using static AutoCAD.Common.TransformParts.LabelHorVerFACs;
 using System.Windows;
-namespace CyvoZa
+namespace CadPin1
 {
     public partial class Helper
     {
@@ -461,6 +459,23 @@ namespace CyvoZa
 
             return ObjectId.Null;
         }
+        /// <summary>
+        /// 将源数据库中所有块的文字样式强制为Standard
+        /// </summary>
+        private static void ForceTextToStandardInSourceDb(Database sourceDb)
+        {
+            using (Transaction tr = sourceDb.TransactionManager.StartTransaction())
+            {
+                ObjectId standardStyleId = GetOrCreateStandardStyle(sourceDb, tr);
+                BlockTable blockTable = (BlockTable)tr.GetObject(sourceDb.BlockTableId, OpenMode.ForRead);
+                foreach (ObjectId blockId in blockTable)
+                {
+                    ProcessBlockForText(tr, sourceDb, standardStyleId, blockId);
+                }
+                tr.Commit();
+            }
+        }
+
         /// <summary>
         /// 获取或创建Standard文字样式
         /// </summary>

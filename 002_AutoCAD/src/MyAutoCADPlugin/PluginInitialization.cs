@@ -1,7 +1,6 @@
 using AutoCAD.WebSocketServer;
 using Autodesk.AutoCAD.EditorInput;
 using CefSharp;
-using CefSharp.Wpf;
 using System;
 using System.Collections.Generic;
 using System.IO;
