@@ -16,6 +16,8 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CyvoZa.Tests")]
+
 namespace AcadStandIn
 {
     public static class CommandLine
@@ -86,8 +88,9 @@ namespace AcadStandIn
         {
             if (_busy || (Sent.IsEmpty && Typed.Count == 0 && !_ended)) return;
             _busy = true;
-            while (!Sent.IsEmpty || Typed.Count > 0)
+            for (bool first = true; !Sent.IsEmpty || Typed.Count > 0; first = false)
             {
+                if (!first) Write("\n命令: ");
                 string line = ReadInput()?.Trim();
                 if (!string.IsNullOrEmpty(line)) Run(line);
             }
@@ -129,15 +132,18 @@ namespace AcadStandIn
             Type[] types;
             try { types = assembly.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+            var applications = new List<Type>();
             foreach (var type in types)
             {
-                MethodInfo[] methods;
-                try { methods = type.GetMethods(); }
-                catch (TypeLoadException) { continue; }
-                foreach (var method in methods.Where(m => m.IsDefined(typeof(CommandMethodAttribute))))
-                    Commands[method.GetCustomAttribute<CommandMethodAttribute>().GlobalName] = method;
+                try
+                {
+                    foreach (var method in type.GetMethods().Where(m => m.IsDefined(typeof(CommandMethodAttribute))))
+                        Commands[method.GetCustomAttribute<CommandMethodAttribute>().GlobalName] = method;
+                    if (typeof(IExtensionApplication).IsAssignableFrom(type) && !type.IsAbstract) applications.Add(type);
+                }
+                catch (TypeLoadException) { }
             }
-            foreach (var type in types.Where(t => typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract))
+            foreach (var type in applications)
             {
                 var application = (IExtensionApplication)Activator.CreateInstance(type);
                 Applications.Add(application);

@@ -174,7 +174,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return entity.ObjectId;
         }
 
-        public IEnumerator GetEnumerator() => Entities.GetEnumerator();
+        public IEnumerator GetEnumerator() => Entities.ToList().GetEnumerator();
 
         public override object Clone()
         {
@@ -208,6 +208,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private static readonly JsonSerializerSettings FileFormat = new JsonSerializerSettings
         {
             TypeNameHandling = TypeNameHandling.Auto,
+            ObjectCreationHandling = ObjectCreationHandling.Replace,
             Formatting = Formatting.Indented,
             ContractResolver = new StoredMembers(),
         };

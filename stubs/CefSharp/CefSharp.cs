@@ -1,5 +1,6 @@
 // Stand-in for CefSharp (a Chromium browser, not served here): Cef's start and stop, its
 // settings, and a ChromiumWebBrowser control that shows the address it was given.
+using System;
 using System.Windows.Forms;
 
 namespace CefSharp
@@ -45,5 +46,12 @@ namespace CefSharp.WinForms
         }
 
         public string Address { get; }
+
+        /// <summary>Shows the window's title and the address on the console, where the stand-in of AutoCAD runs.</summary>
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            Console.WriteLine($"\n🌐 {FindForm()?.Text}: {Address}");
+        }
     }
 }

@@ -24,6 +24,9 @@ namespace MyAutoCADPlugin
             // 初始化用户配置
             InitializeUserConfig();
 
+            // 预加载样板图层
+            PreloadLayerDataAsync();
+
             Application.Idle += OnApplicationIdle;
             _wsServer = new WebSocketJsonServer();
             _wsServer.MessageReceived += _wsServer_MessageReceived; ;

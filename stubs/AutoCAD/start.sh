@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Starts the stand-in of AutoCAD (acad.exe) on a drawing with the plug-in loaded, beside the
+# replacement of the design service on 127.0.0.1:5088 (store: $DESIGN_STORE, by default
+# stubs/DesignService/store). Type commands at its prompt; QUIT or Ctrl-D ends it.
+# Usage: bash stubs/AutoCAD/start.sh <drawing.dwg>
+set -euo pipefail
+root=$(cd "$(dirname "$0")/../.." && pwd)
+dotnet build "$root/CyvoZa.sln" -v q -nologo >&2
+bin=$root/002_AutoCAD/bin/Debug/net48
+cp "$root/stubs/DesignService/ConfigManager.json" "$bin/"
+mono "$root/stubs/DesignService/bin/Debug/net48/DesignService.exe" "${DESIGN_STORE:-$root/stubs/DesignService/store}" &
+service=$!
+trap 'kill $service' EXIT
+sleep 1
+(echo "NETLOAD $bin/CyvoZa.dll"; cat) | MONO_IOMAP=all xvfb-run -a mono "$bin/acad.exe" "$1"
