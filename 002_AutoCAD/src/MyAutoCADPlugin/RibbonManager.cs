@@ -130,6 +130,19 @@ namespace MyAutoCADPlugin
                     LargeImage = LoadSvgImage("Resource\\Icon\\SelectArea.svg", 32)
                 };
                 selectAreaSource.Items.Add(selectAreaButton);
+
+                var showPanelButton = new Autodesk.Windows.RibbonButton
+                {
+                    Text = "工具面板",
+                    ShowText = true,
+                    Size = RibbonItemSize.Large,
+                    ToolTip = "工具面板",
+                    CommandHandler = new ShowPanelCommand(),
+                    Orientation = System.Windows.Controls.Orientation.Vertical,
+                    Image = LoadSvgImage("Resource\\Icon\\SelectArea.svg", 32),
+                    LargeImage = LoadSvgImage("Resource\\Icon\\SelectArea.svg", 32)
+                };
+                selectAreaSource.Items.Add(showPanelButton);
                 
                 pluginTab.Panels.Add(new RibbonPanel { Source = selectAreaSource });
 
