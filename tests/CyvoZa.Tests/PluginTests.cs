@@ -207,6 +207,7 @@ namespace CyvoZa.Tests
             {
                 acad.Type("OpenUserGuide", "SelectArea", "0,0", "1,1");
                 acad.WaitFor("✅ 已选择");
+                Assert.DoesNotContain("未知命令", acad.Output, StringComparison.Ordinal);
                 Assert.DoesNotContain("❌", acad.Output, StringComparison.Ordinal);
             }
         }
