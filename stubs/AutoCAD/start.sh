@@ -10,6 +10,8 @@ bin=$root/002_AutoCAD/bin/Debug/net48
 cp "$root/stubs/DesignService/ConfigManager.json" "$bin/"
 mono "$root/stubs/DesignService/bin/Debug/net48/DesignService.exe" "${DESIGN_STORE:-$root/stubs/DesignService/store}" &
 service=$!
-trap 'kill $service' EXIT
+# The typed lines reach acad.exe through cat, which is stopped with the service once acad.exe ends (QUIT).
+exec 3< <(echo "NETLOAD $bin/CyvoZa.dll"; exec cat)
+trap "kill $service $! 2>/dev/null" EXIT
 sleep 1
-(echo "NETLOAD $bin/CyvoZa.dll"; cat) | MONO_IOMAP=all xvfb-run -a mono "$bin/acad.exe" "$1"
+MONO_IOMAP=all xvfb-run -a mono "$bin/acad.exe" "$1" <&3
