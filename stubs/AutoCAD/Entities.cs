@@ -129,12 +129,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         [JsonProperty] internal List<ObjectId> Vertices = new List<ObjectId>();
 
-        public ObjectId AppendVertex(Vertex2d vertex)
-        {
-            Vertices.Add(Database.AddObject(vertex, Handle));
-            return vertex.ObjectId;
-        }
-
         public IEnumerator GetEnumerator() => Vertices.GetEnumerator();
 
         public override Extents3d? Bounds => Extents3d.Of(Vertices.Select(id => ((Vertex2d)id.Object).Position));
