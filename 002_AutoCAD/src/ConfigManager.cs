@@ -22,9 +22,8 @@ public static class ConfigManager
 
     public static void LoadConfig()
     {
-         // The editor is fetched before the try block, so with no active document this line throws
-         // outside the handler and the type initializer fails.
-         Autodesk.AutoCAD.EditorInput.Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+         // With no active document there is no editor, and a failure is then not shown.
+         Autodesk.AutoCAD.EditorInput.Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
         Assembly DLLDir = Assembly.GetExecutingAssembly(); // 获取当前执行的程序集
         FileInfo info1 = new FileInfo(DLLDir.Location);
         // The JSON file sits in the same folder as the executing DLL, not in a per-user folder.
@@ -51,7 +50,7 @@ public static class ConfigManager
         }
         catch(Exception ex)
         {
-            ed.WriteMessage(ex.Message);
+            ed?.WriteMessage(ex.Message);
         }
         
     }

@@ -104,6 +104,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void UpgradeOpen() { }
         public void DowngradeOpen() { }
+
+        /// <summary>Takes the object out of its drawing and of the block that owns it.</summary>
+        public void Erase()
+        {
+            (OwnerId.Object as BlockTableRecord)?.Entities.Remove(ObjectId);
+            Database.Objects.Remove(Handle);
+        }
         public void Dispose() { }
 
         public virtual object Clone()

@@ -27,11 +27,16 @@ namespace CyvoZa.Tests
         public void ClipWritesWhatLiesInsideAndTheClippedPieces()
         {
             string folder = Acad.NewFolder();
+            var pipe = new Polyline { Layer = "管道" };
+            foreach (var (x, y) in new[] { (-2.0, 2.0), (4.0, 2.0), (4.0, 12.0), (6.0, 12.0), (6.0, 8.0) })
+                pipe.AddVertexAt(pipe.NumberOfVertices, new Point2d(x, y), 0, 0, 0);
             var doc = Open(Drawings.Make(Path.Combine(folder, "site.dwg"),
                 new Line(new Point3d(1, 1, 0), new Point3d(4, 2, 0)),
-                new Line(new Point3d(-5, 5, 0), new Point3d(5, 15, 0)),
+                new Line(new Point3d(-5, 0, 0), new Point3d(5, 10, 0)),
                 new Circle { Center = new Point3d(10, 5, 0), Radius = 2 },
                 new Arc(new Point3d(5, 5, 0), 2, 0, Math.PI),
+                new Arc(new Point3d(5, 9, 0), 2, 0, Math.PI),
+                pipe,
                 new Line(new Point3d(20, 20, 0), new Point3d(30, 30, 0))));
 
             CommandLine.Send("10,0 0,10 ");
@@ -42,8 +47,17 @@ namespace CyvoZa.Tests
             Assert.Matches("^site_Trimming_[0-9a-f]{32}\\.dwg$", Path.GetFileName(clipped));
             Assert.Equal(folder, Path.GetDirectoryName(clipped));
             var entities = Drawings.Read(clipped);
-            Assert.Equal(new[] { "Line (1,1)-(4,2)", "Line (0,5)-(5,10)", "Arc" }, entities.Select(e =>
-                e is Line l ? $"Line ({l.StartPoint.X},{l.StartPoint.Y})-({l.EndPoint.X},{l.EndPoint.Y})" : e.GetType().Name));
+            Assert.Equal(new[]
+            {
+                "Line (1,1)-(4,2)", "Line (0,5)-(5,10)", "Arc (10,5) 1.571-4.712", "Arc (5,5) 0-3.142",
+                "Arc (5,9) 0-0.524", "Arc (5,9) 2.618-3.142", "Polyline 管道 (0,2) (4,2) (4,10)", "Polyline 管道 (6,10) (6,8)",
+            }, entities.Select(e =>
+                e is Line l ? $"Line ({l.StartPoint.X},{l.StartPoint.Y})-({l.EndPoint.X},{l.EndPoint.Y})"
+                : e is Arc a ? $"Arc ({a.Center.X},{a.Center.Y}) {Math.Round(a.StartAngle, 3)}-{Math.Round(a.EndAngle, 3)}"
+                : e is Polyline p ? $"Polyline {p.Layer} " + string.Join(" ", Enumerable.Range(0, p.NumberOfVertices).Select(i => $"({p.GetPoint3dAt(i).X},{p.GetPoint3dAt(i).Y})"))
+                : e.GetType().Name));
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+                Assert.Equal(7, ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead)).Cast<ObjectId>().Count());
         }
 
         [Fact]
@@ -73,9 +87,9 @@ namespace CyvoZa.Tests
             Assert.Equal("https://work.designcloud.example", (string)written["environments"]["production"]["Login"]);
         }
 
+        /// <summary>Read with no drawing open, as when the plug-in is loaded before one is.</summary>
         private static void ReadSettings()
         {
-            Application.DocumentManager.MdiActiveDocument = new Document(new Database(true, true));
             var seen = new List<string> { string.Join(",", ConfigManager.GetAvailableEnvironments()), ConfigManager.AIGCApi };
             ConfigManager.SwitchEnvironment("development");
             seen.Add(ConfigManager.AIGCApi);

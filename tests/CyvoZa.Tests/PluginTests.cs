@@ -124,6 +124,7 @@ namespace CyvoZa.Tests
                 File.SetLastWriteTimeUtc(Directory.GetFiles(Path.Combine(_store, "1"), "*.dwg").Single(), DateTime.UtcNow.AddMinutes(-1));
                 Drawings.Make(Path.Combine(_store, "1", "result.dwg"),
                     new DBText { TextString = "喷头", Position = new Point3d(2, 2, 0), Height = 0, TextStyleName = "Fancy" },
+                    new MText { Contents = "{\\fSimSun|b0|i0|c134|p2;\\H2.5x;喷淋}系统\\P说明", TextHeight = 3 },
                     new Line(new Point3d(0, 0, 0), new Point3d(3, 0, 0)));
 
                 page.Send("{\"save\":\"1\"}");
@@ -133,6 +134,7 @@ namespace CyvoZa.Tests
                 Assert.Equal(("result", 0.0, 0.0), (inserted.Name, inserted.Position.X, inserted.Position.Y));
                 var text = Drawings.Read(_drawing, "result").OfType<DBText>().Single();
                 Assert.Equal(("Standard", 2.5), (text.TextStyleName, text.Height));
+                Assert.Equal("喷淋系统\n说明", Drawings.Read(_drawing, "result").OfType<MText>().Single().Contents);
                 Assert.Empty(Directory.GetFiles(Path.Combine(_home, "AutoCAD_Downloads")));
             }
         }
@@ -165,6 +167,7 @@ namespace CyvoZa.Tests
                     AutoLabelDatas = new[]
                     {
                         new { PositionJson = JsonConvert.SerializeObject(new[] { new { Start = new { X = 0, Y = 0 }, End = new { X = 10, Y = 0 }, Fall = new { X = 5, Y = 2 }, Text = "DN100", LayerName = "喷淋-标注" } }) },
+                        new { PositionJson = JsonConvert.SerializeObject(new { Value = "喷淋系统", Position = new { X = 2, Y = 3 }, Height = 300, Layer = "喷淋-文字" }) },
                     },
                 }));
 
@@ -180,6 +183,8 @@ namespace CyvoZa.Tests
                     (block.Name, block.Position.X, block.Position.Y, block.Layer, block.Rotation, block.ScaleFactors.XFactor, block.ScaleFactors.YFactor, block.ScaleFactors.ZFactor));
                 var label = drawn.OfType<AlignedDimension>().Single();
                 Assert.Equal(("DN100", "喷淋-标注", 350.0), (label.DimensionText, label.Layer, label.Dimtxt));
+                var note = drawn.OfType<DBText>().Single();
+                Assert.Equal(("喷淋系统", "喷淋-文字", 3.0), (note.TextString, note.Layer, note.Position.Y));
 
                 acad.Type("SelectArea", "0,0", "13,13", "HVAC", "SaveToAutoCad");
                 acad.WaitFor("❌ 保存操作失败");

@@ -18,8 +18,8 @@ namespace CadPin1
     {
         private static string baseUri = ConfigManager.AIGCApi;
 
-        private static string signin = "http://api-work.dev.example/api/auth/signin";
-        private static string toKenUrl = "http://api-work.dev.example/api/auth/token/stash";
+        private static string signin = "https://api-work.dev.example/api/auth/signin";
+        private static string toKenUrl = "https://api-work.dev.example/api/auth/token/stash";
 
         public static void Login()
         {

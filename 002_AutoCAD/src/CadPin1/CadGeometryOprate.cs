@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
@@ -32,14 +33,17 @@ namespace CadPin1
                 {
                     // 获取源数据库中所有实体的ObjectId
                     ObjectIdCollection entitiesToCopy = new ObjectIdCollection();
+                    List<ObjectId> sourceIds;
 
                     // 遍历源数据库中的所有实体
                     using (Transaction trans = sourceDb.TransactionManager.StartTransaction())
                     {
                         BlockTable bt = trans.GetObject(sourceDb.BlockTableId, OpenMode.ForRead) as BlockTable;
                         BlockTableRecord btr = trans.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord;
+                        // 先取下源实体列表，加入的裁剪结果不会再被遍历
+                        sourceIds = btr.Cast<ObjectId>().ToList();
 
-                        foreach (ObjectId entityId in btr)
+                        foreach (ObjectId entityId in sourceIds)
                         {
                             Entity entity = trans.GetObject(entityId, OpenMode.ForRead) as Entity;
                             if (entity == null) continue;
@@ -79,7 +83,7 @@ namespace CadPin1
 
                         // The commit must come before the clone below. Any entities that
                         // ProcessIntersectingEntity appended exist in the source database only
-                        // after this commit.
+                        // after this commit; they are erased again once cloned.
                         trans.Commit();
                     }
 
@@ -101,6 +105,17 @@ namespace CadPin1
 
                             trans.Commit();
                         }
+                    }
+
+                    // 裁剪结果只为复制而临时加入源图，复制后删除，源图保持原样
+                    using (Transaction trans = sourceDb.TransactionManager.StartTransaction())
+                    {
+                        foreach (ObjectId entityId in entitiesToCopy)
+                        {
+                            if (!sourceIds.Contains(entityId))
+                                trans.GetObject(entityId, OpenMode.ForWrite).Erase();
+                        }
+                        trans.Commit();
                     }
 
                     // 保存新文件
@@ -264,6 +279,58 @@ namespace CadPin1
             return code;
         }
 
+        /// <summary>
+        /// Cohen-Sutherland算法裁剪线段：端点移到与裁剪边界的交点，线段完全在外部时返回false
+        /// </summary>
+        private static bool ClipSegment(ref Point3d start, ref Point3d end, Extents3d clipBoundary)
+        {
+            byte startCode = GetRegionCode(start, clipBoundary);
+            byte endCode = GetRegionCode(end, clipBoundary);
+
+            while ((startCode | endCode) != RegionCodeInside)
+            {
+                // 两端在同一外侧，线段完全在外部
+                if ((startCode & endCode) != 0)
+                    return false;
+
+                byte outCode = startCode != RegionCodeInside ? startCode : endCode;
+                double x, y;
+                if ((outCode & RegionCodeTop) != 0)
+                {
+                    y = clipBoundary.MaxPoint.Y;
+                    x = start.X + (end.X - start.X) * (y - start.Y) / (end.Y - start.Y);
+                }
+                else if ((outCode & RegionCodeBottom) != 0)
+                {
+                    y = clipBoundary.MinPoint.Y;
+                    x = start.X + (end.X - start.X) * (y - start.Y) / (end.Y - start.Y);
+                }
+                else if ((outCode & RegionCodeRight) != 0)
+                {
+                    x = clipBoundary.MaxPoint.X;
+                    y = start.Y + (end.Y - start.Y) * (x - start.X) / (end.X - start.X);
+                }
+                else
+                {
+                    x = clipBoundary.MinPoint.X;
+                    y = start.Y + (end.Y - start.Y) * (x - start.X) / (end.X - start.X);
+                }
+
+                if (outCode == startCode)
+                {
+                    start = new Point3d(x, y, start.Z);
+                    startCode = GetRegionCode(start, clipBoundary);
+                }
+                else
+                {
+                    end = new Point3d(x, y, end.Z);
+                    endCode = GetRegionCode(end, clipBoundary);
+                }
+            }
+
+            return true;
+        }
+
         // Cohen-Sutherland区域代码常量
         private const byte RegionCodeInside = 0;   // 0000
         private const byte RegionCodeLeft = 1;     // 0001
@@ -280,28 +347,18 @@ namespace CadPin1
         /// </summary>
         private static List<Entity> ClipLine(Line line, Extents3d clipBoundary)
         {
-            // 简化的线裁剪：将线段端点限制在裁剪边界内
-            double x1 = line.StartPoint.X;
-            // The start and end X and Y are each clamped on their own to the region's range. For a
-            // region from (0,0) to (10,10), a line from (-5,5) to (5,15) becomes (0,5) to (5,10).
-            double y1 = line.StartPoint.Y;
-            double x2 = line.EndPoint.X;
-            double y2 = line.EndPoint.Y;
-
-            double minX = clipBoundary.MinPoint.X;
-            double maxX = clipBoundary.MaxPoint.X;
-            double minY = clipBoundary.MinPoint.Y;
-            double maxY = clipBoundary.MaxPoint.Y;
-
-            // 简单的端点裁剪
-            if (x1 < minX) x1 = minX;
-            if (x1 > maxX) x1 = maxX;
-            if (x2 < minX) x2 = minX;
-            if (x2 > maxX) x2 = maxX;
-            if (y1 < minY) y1 = minY;
-            if (y1 > maxY) y1 = maxY;
-            if (y2 < minY) y2 = minY;
-            if (y2 > maxY) y2 = maxY;
+            // 线裁剪：端点移到线段与裁剪边界的交点，斜率不变。For a region from (0,0) to
+            // (10,10), a line from (-5,0) to (5,10) becomes (0,5) to (5,10).
+            Point3d start = line.StartPoint;
+            Point3d end = line.EndPoint;
+            if (!ClipSegment(ref start, ref end, clipBoundary))
+            {
+                return new List<Entity>();
+            }
+            double x1 = start.X;
+            double y1 = start.Y;
+            double x2 = end.X;
+            double y2 = end.Y;
 
             // 如果裁剪后的线段长度太短，则不创建
             if (System.Math.Abs(x1 - x2) < 1e-10 && System.Math.Abs(y1 - y2) < 1e-10)
@@ -321,8 +378,8 @@ namespace CadPin1
         /// </summary>
         private static List<Entity> ClipPolyline(Autodesk.AutoCAD.DatabaseServices.Polyline polyline, Extents3d clipBoundary)
         {
-            // Each run of consecutive vertices inside the region becomes its own polyline. A run
-            // needs at least 2 vertices.
+            // Each part of the polyline inside the region, cut where it crosses the boundary,
+            // becomes its own polyline.
             List<Entity> result = new List<Entity>();
 
             try
@@ -339,8 +396,8 @@ namespace CadPin1
 
                 foreach (List<Point3d> segment in clippedSegments)
                 {
-                    // A run of a single vertex is discarded. Vertices [in, out, in, in] give one
-                    // polyline from the last two points.
+                    // Each part has at least its start and end point. Vertices [in, out, in, in]
+                    // give two polylines, each ending or starting on the boundary.
                     if (segment.Count >= 2)
                     {
                         // 创建新的polyline
@@ -348,9 +405,10 @@ namespace CadPin1
                         for (int i = 0; i < segment.Count; i++)
                         {
                             // Bulge and widths are written as 0, so arc segments become straight.
-                            // Closed status, elevation and layer properties are not carried over.
+                            // Closed status and elevation are not carried over.
                             newPolyline.AddVertexAt(i, new Autodesk.AutoCAD.Geometry.Point2d(segment[i].X, segment[i].Y), 0, 0, 0);
                         }
+                        CopyEntityProperties(polyline, newPolyline);
                         result.Add(newPolyline);
                     }
                 }
@@ -394,7 +452,8 @@ namespace CadPin1
                         }
                     }
 
-                    // 使用LWPOLYLINE的裁剪方法
+                    // 使用LWPOLYLINE的裁剪方法，图层等属性随之带到裁剪结果
+                    CopyEntityProperties(polyline2d, tempPoly);
                     List<Entity> clippedPolylines = ClipPolyline(tempPoly, clipBoundary);
                     // The temporary polyline is disposed on leaving the using block. It is never
                     // added to a database; only the rebuilt results go out.
@@ -434,9 +493,9 @@ namespace CadPin1
 
                 // 如果圆心在裁剪区域内且整个圆也在裁剪区域内，保留它
                 bool centerInside = IsPointInsideClip(center, clipBoundary);
-                // The circle is kept only if its bounding square lies inside. For centre (5,5) and
-                // radius 3, the square runs from 2 to 8 on each axis and so fits a 0 to 10 region.
-                // A circle crossing an edge yields nothing.
+                // The circle is kept whole only if its bounding square lies inside. For centre (5,5)
+                // and radius 3, the square runs from 2 to 8 on each axis and so fits a 0 to 10
+                // region. A circle crossing an edge is cut into the arcs inside the region.
                 bool fullyInside = (center.X - radius >= clipBoundary.MinPoint.X &&
                                    center.X + radius <= clipBoundary.MaxPoint.X &&
                                    center.Y - radius >= clipBoundary.MinPoint.Y &&
@@ -445,6 +504,10 @@ namespace CadPin1
                 if (centerInside && fullyInside)
                 {
                     result.Add(circle.Clone() as Entity);
+                }
+                else
+                {
+                    result.AddRange(ClipCircularArc(circle, center, radius, 0, 2 * Math.PI, clipBoundary));
                 }
             }
             catch (System.Exception)
@@ -479,9 +542,8 @@ namespace CadPin1
                 double radius = arc.Radius;
 
                 bool centerInside = IsPointInsideClip(center, clipBoundary);
-                // This test uses the full circle's square even for an arc. An arc whose own span
-                // fits but whose full circle does not is dropped, unless its extents already
-                // passed IsEntityInsideClip above.
+                // This test uses the full circle's square even for an arc. An arc that crosses the
+                // boundary is cut into the parts inside the region.
                 bool fullyInside = (center.X - radius >= clipBoundary.MinPoint.X &&
                                    center.X + radius <= clipBoundary.MaxPoint.X &&
                                    center.Y - radius >= clipBoundary.MinPoint.Y &&
@@ -490,6 +552,11 @@ namespace CadPin1
                 if (centerInside && fullyInside)
                 {
                     result.Add(arc.Clone() as Entity);
+                }
+                else
+                {
+                    double sweep = arc.EndAngle > arc.StartAngle ? arc.EndAngle - arc.StartAngle : arc.EndAngle + 2 * Math.PI - arc.StartAngle;
+                    result.AddRange(ClipCircularArc(arc, center, radius, arc.StartAngle, sweep, clipBoundary));
                 }
             }
             catch (System.Exception)
@@ -500,6 +567,72 @@ namespace CadPin1
                 }
             }
 
+            return result;
+        }
+
+        /// <summary>
+        /// 裁剪圆或圆弧：在与裁剪边界的交点处拆开，保留区域内的圆弧段
+        /// </summary>
+        private static List<Entity> ClipCircularArc(Entity source, Point3d center, double radius, double startAngle, double sweep, Extents3d clipBoundary)
+        {
+            // 起点、终点及各交点相对起始角的角度
+            List<double> angles = new List<double> { 0, sweep };
+            List<double> edgeAngles = new List<double>();
+            foreach (double x in new[] { clipBoundary.MinPoint.X, clipBoundary.MaxPoint.X })
+            {
+                if (Math.Abs(x - center.X) <= radius)
+                {
+                    double angle = Math.Acos((x - center.X) / radius);
+                    edgeAngles.Add(angle);
+                    edgeAngles.Add(-angle);
+                }
+            }
+            foreach (double y in new[] { clipBoundary.MinPoint.Y, clipBoundary.MaxPoint.Y })
+            {
+                if (Math.Abs(y - center.Y) <= radius)
+                {
+                    double angle = Math.Asin((y - center.Y) / radius);
+                    edgeAngles.Add(angle);
+                    edgeAngles.Add(Math.PI - angle);
+                }
+            }
+            foreach (double angle in edgeAngles)
+            {
+                double relative = ((angle - startAngle) % (2 * Math.PI) + 2 * Math.PI) % (2 * Math.PI);
+                if (relative < sweep)
+                    angles.Add(relative);
+            }
+            angles.Sort();
+
+            // 中点在区域内的相邻段连成一段圆弧
+            List<double[]> runs = new List<double[]>();
+            for (int i = 1; i < angles.Count; i++)
+            {
+                double middle = startAngle + (angles[i - 1] + angles[i]) / 2;
+                if (!IsPointInsideClip(new Point3d(center.X + radius * Math.Cos(middle), center.Y + radius * Math.Sin(middle), center.Z), clipBoundary))
+                    continue;
+                if (runs.Count > 0 && runs[runs.Count - 1][1] == angles[i - 1])
+                    runs[runs.Count - 1][1] = angles[i];
+                else
+                    runs.Add(new[] { angles[i - 1], angles[i] });
+            }
+
+            // 整圆跨过0度的首尾两段合为一段
+            if (sweep >= 2 * Math.PI && runs.Count > 1 && runs[0][0] == 0 && runs[runs.Count - 1][1] == sweep)
+            {
+                runs[0][0] = runs[runs.Count - 1][0] - sweep;
+                runs.RemoveAt(runs.Count - 1);
+            }
+
+            List<Entity> result = new List<Entity>();
+            foreach (double[] run in runs)
+            {
+                if (run[1] - run[0] < 1e-9)
+                    continue;
+                Arc piece = new Arc(center, radius, startAngle + run[0], startAngle + run[1]);
+                CopyEntityProperties(source, piece);
+                result.Add(piece);
+            }
             return result;
         }
 
@@ -520,24 +653,30 @@ namespace CadPin1
         /// </summary>
         private static List<List<Point3d>> ClipPolylineWithBulges(Autodesk.AutoCAD.DatabaseServices.Polyline polyline, List<Point3d> vertices, Extents3d clipBoundary)
         {
-            // The polyline argument is not read. Only vertex positions are tested, so a segment
-            // passing through the region between two outside vertices is lost.
+            // The polyline argument is not read. Each segment is clipped to the region, so a part
+            // starts or ends where a segment crosses the boundary.
             List<List<Point3d>> result = new List<List<Point3d>>();
             List<Point3d> currentSegment = new List<Point3d>();
 
-            // 简化的裁剪：逐点检查
-            for (int i = 0; i < vertices.Count; i++)
+            // 逐段裁剪：线段与边界的交点作为分段的起点或终点
+            for (int i = 1; i < vertices.Count; i++)
             {
-                Point3d currentPoint = vertices[i];
-                bool isInside = IsPointInsideClip(currentPoint, clipBoundary);
-
-                if (isInside)
+                Point3d start = vertices[i - 1];
+                Point3d end = vertices[i];
+                if (!ClipSegment(ref start, ref end, clipBoundary))
                 {
-                    currentSegment.Add(currentPoint);
+                    continue;
                 }
-                else if (currentSegment.Count > 0)
+
+                if (currentSegment.Count == 0)
                 {
-                    // 当前段结束
+                    currentSegment.Add(start);
+                }
+                currentSegment.Add(end);
+
+                if (!end.Equals(vertices[i]))
+                {
+                    // 线段离开裁剪区域，当前段结束
                     result.Add(new List<Point3d>(currentSegment));
                     currentSegment.Clear();
                 }

@@ -10,7 +10,7 @@ namespace CadPin1
 {
     public class HttpUtil
     {
-        private static readonly HttpClient _httpClient;
+        private static HttpClient _httpClient;
         private static readonly int _defaultTimeout = 3;
 
         static HttpUtil()
@@ -261,7 +261,13 @@ namespace CadPin1
         /// <param name="timeoutSeconds">超时时间（秒）</param>
         public static void SetTimeout(int timeoutSeconds)
         {
-            _httpClient.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
+            // 已发出过请求的客户端不能再改超时，换用新客户端并沿用默认请求头
+            HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(timeoutSeconds) };
+            foreach (var header in _httpClient.DefaultRequestHeaders)
+            {
+                client.DefaultRequestHeaders.TryAddWithoutValidation(header.Key, header.Value);
+            }
+            _httpClient = client;
         }
 
         /// <summary>

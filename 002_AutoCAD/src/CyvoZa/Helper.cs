@@ -644,8 +644,8 @@ namespace CadPin1
             if (string.IsNullOrEmpty(contents))
                 return contents;
 
-            // 移除样式参数格式码
-            string cleaned = System.Text.RegularExpressions.Regex.Replace(contents, @"\{[^\}]*\}", "");
+            // 移除样式参数格式码与花括号，保留花括号内的文字
+            string cleaned = System.Text.RegularExpressions.Regex.Replace(contents, @"\\[ACcFfHQTWp][^;\\{}]*;|[{}]", "");
 
             // 移除其他可能的格式控制符
             cleaned = System.Text.RegularExpressions.Regex.Replace(cleaned, @"\\[A-Za-z]+;", "");
@@ -816,12 +816,13 @@ namespace CadPin1
                 try
                 {
                     AutoLabelInfo labelInfo = JsonConvert.DeserializeObject<AutoLabelInfo>(labelData.PositionJson);
-                    // An object with both Text and ExtendId null is not a label. It returns Null
-                    // here and is not tried as DText.
+                    // An object with both Text and ExtendId null is not a label, and is tried as
+                    // DText below.
                     if (labelInfo != null && (labelInfo.Text != null || labelInfo.ExtendId != null))
                     {
                         return CreateSingleAutoLabel(labelInfo, db, tr, modelSpace);
                     }
+                    throw new JsonSerializationException("不是标注，按文字解析");
                 }
                 catch (JsonSerializationException)
                 {

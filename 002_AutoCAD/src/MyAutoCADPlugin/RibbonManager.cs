@@ -65,32 +65,32 @@ namespace MyAutoCADPlugin
                 };
                 panelSource.Items.Add(userCenter);
                 
-                // Handlers subscribed here are never removed, and each update with a non-empty
-                // name adds another Idle handler that keeps running on every idle cycle. The label
-                // is written from Idle instead of directly in the event.
+                // The label is written once on the next Idle instead of directly in the event; an
+                // empty or null name shows "未登录".
                 EventAggregator.UserInfoUpdated += (sender, e) =>
                 {
-                    // An empty or null name leaves the previous label in place, so clearing the
-                    // name does not reset it to "未登录".
-                    if (!string.IsNullOrEmpty(e.UserName))
+                    EventHandler update = null;
+                    update = (s, arg) =>
                     {
-                        Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += (s, arg) =>
-                        {
-                            userCenter.Text = e.UserName ?? "";
-                            userCenter.ToolTip = e.UserName ?? "";
-                        };
-                    }
+                        Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= update;
+                        userCenter.Text = string.IsNullOrEmpty(e.UserName) ? "未登录" : e.UserName;
+                        userCenter.ToolTip = userCenter.Text;
+                    };
+                    Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += update;
                 };
 
                 // Covers a login that finished before this tab was built, since the event above
                 // would already have fired.
                 if (!string.IsNullOrEmpty(Common.UserName))
                 {
-                    Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += (s, arg) =>
+                    EventHandler show = null;
+                    show = (s, arg) =>
                     {
+                        Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= show;
                         userCenter.Text = Common.UserName ?? "";
                         userCenter.ToolTip = Common.UserName ?? "";
                     };
+                    Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += show;
                 }
 
                 var button = new Autodesk.Windows.RibbonButton
