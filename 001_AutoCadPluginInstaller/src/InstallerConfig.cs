@@ -77,12 +77,12 @@ namespace AutoCadPluginInstaller
                     fileinfo.Directory.Create();
                 }
 
-                File.WriteAllText(path, script, System.Text.Encoding.UTF8);
+                File.WriteAllBytes(path, System.Text.Encoding.Default.GetBytes(script));
             }
             else
             {
                 var luaContent = string.Empty;
-                foreach (var oldLine in File.ReadAllLines(path))
+                foreach (var oldLine in File.ReadAllLines(path, System.Text.Encoding.Default))
                 {
                     // Every line that mentions the add-in name is dropped, including user lines
                     // that only refer to it.
@@ -93,10 +93,11 @@ namespace AutoCadPluginInstaller
                     }
                 }
 
-                // The new line goes last and has no trailing line break.
+                // The new line goes last and has no trailing line break. The file stays in the
+                // local code page, with no byte-order mark.
                 luaContent += script;
 
-                File.WriteAllText(path, luaContent, System.Text.Encoding.UTF8);
+                File.WriteAllBytes(path, System.Text.Encoding.Default.GetBytes(luaContent));
             }
         }
 

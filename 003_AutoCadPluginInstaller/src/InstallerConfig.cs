@@ -82,7 +82,7 @@ namespace AutoCadPluginInstaller
             {
                 string strNew = string.Empty;
 
-                string[] contentArr = File.ReadAllLines(acadLspPath);
+                string[] contentArr = File.ReadAllLines(acadLspPath, System.Text.Encoding.Default);
 
                 foreach (var item in contentArr)
                 {
@@ -96,10 +96,10 @@ namespace AutoCadPluginInstaller
                 }
 
                 // Appended last with no trailing newline, so plugin loads after other startup
-                // commands.
+                // commands. The file stays in the local code page, with no byte-order mark.
                 strNew += lspString;
 
-                File.WriteAllText(acadLspPath, strNew);
+                File.WriteAllBytes(acadLspPath, System.Text.Encoding.Default.GetBytes(strNew));
 
             }
         }

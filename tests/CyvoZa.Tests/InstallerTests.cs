@@ -18,6 +18,7 @@ namespace CyvoZa.Tests
             start.EnvironmentVariables["HOME"] = home;
             start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["LANG"] = "C.UTF-8";
             using (var process = Process.Start(start))
             {
                 process.WaitForExit();
@@ -37,10 +38,12 @@ namespace CyvoZa.Tests
             string lsp = Path.Combine(home, ".config/Autodesk", version, "chs/Support/acad.lsp");
             Install(home, installer);
             Assert.Equal(new[] { loadingLine }, File.ReadAllLines(lsp));
+            Assert.Equal((byte)'(', File.ReadAllBytes(lsp)[0]);
 
-            File.WriteAllText(lsp, "(setq a 1)\n" + File.ReadAllText(lsp) + "\n(setq b 2)\n");
+            File.WriteAllText(lsp, ";; 用户的设置\n(setq a 1)\n" + File.ReadAllText(lsp) + "\n(setq b 2)\n");
             Install(home, installer);
-            Assert.Equal(new[] { "(setq a 1)", "(setq b 2)", loadingLine }, File.ReadAllLines(lsp));
+            Assert.Equal(new[] { ";; 用户的设置", "(setq a 1)", "(setq b 2)", loadingLine }, File.ReadAllLines(lsp));
+            Assert.Equal((byte)';', File.ReadAllBytes(lsp)[0]);
         }
     }
 }
