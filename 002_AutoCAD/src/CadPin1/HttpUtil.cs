@@ -2,6 +2,7 @@ using MultipartDataMediaFormatter.Infrastructure;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -82,10 +83,11 @@ namespace CadPin1
                     string json = JsonConvert.SerializeObject(data);
                     var content = new StringContent(json, Encoding.UTF8, "application/json-patch+json");
 
-                    // 如果指定了 Content-Type 就自动调整
-                    if (headers != null && headers.ContainsKey("Content-Type"))
+                    // 如果指定了 Content-Type（不区分大小写）就自动调整
+                    string contentType = headers?.FirstOrDefault(kv => kv.Key.ToLower() == "content-type").Value;
+                    if (contentType != null)
                     {
-                        content = new StringContent(json, Encoding.UTF8, headers["Content-Type"]);
+                        content = new StringContent(json, Encoding.UTF8, contentType);
                     }
 
                     request.Content = content;
@@ -216,8 +218,10 @@ namespace CadPin1
                     fileContent.Headers.ContentType = new MediaTypeHeaderValue(httpFile.MediaType);
                     content.Add(fileContent, "File", httpFile.FileName);
 
-                    // 发送请求并返回结果
-                    return client.PostAsync(url, content).Result.Content.ReadAsStringAsync().Result;
+                    // 发送请求并返回结果，服务端返回错误状态时抛出异常
+                    HttpResponseMessage response = client.PostAsync(url, content).Result;
+                    response.EnsureSuccessStatusCode();
+                    return response.Content.ReadAsStringAsync().Result;
                 }
             }
         }

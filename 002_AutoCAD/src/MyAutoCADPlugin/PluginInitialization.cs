@@ -100,6 +100,7 @@ namespace MyAutoCADPlugin
         {
             // 清理资源
             CefSharp.Cef.Shutdown();
+            _wsServer?.Stop();
         }
         
         private async void PreloadLayerDataAsync()

@@ -862,6 +862,9 @@ namespace AutoCAD.Service
                 string tiemstack = $"/#/login?patternType=1&timestack={totalMilliseconds}";
                 string url = ConfigManager.Login + tiemstack;
                 form = CreateForm(url);
+                // 登录窗口打开期间不再重复打开，关闭后可再次打开
+                _isLoginWindowOpen = form != null;
+                if (form != null) form.FormClosed += (s, e) => _isLoginWindowOpen = false;
             }
             catch (Exception ex)
             {
