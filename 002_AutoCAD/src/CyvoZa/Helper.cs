@@ -248,13 +248,14 @@ namespace CadPin1
                 {
                     entity.LineWeight = GetLineWeight(templateLayer.LineWidth);
 
-                    // The Linetype setter needs the linetype record to exist already, so DASHED is
-                    // loaded first because the template name "DASH" is mapped to it on the next
-                    // line.
-                    EnsureLinetypeExists(tr, db, "DASHED");
-                    // Only the name "DASH" is mapped, ignoring case. Any other template linetype
-                    // name is assigned as given and must already be in the linetype table.
-                    entity.Linetype = (templateLayer.LayerLineTypeName).Equals("DASH", StringComparison.OrdinalIgnoreCase) ? "DASHED" : templateLayer.LayerLineTypeName;
+                    // The Linetype setter needs the linetype record to exist already, so the
+                    // template's linetype is loaded first. Only the name "DASH" is mapped (to
+                    // DASHED), ignoring case; a name that cannot be loaded falls back to DASHED, as
+                    // EnsureLinetypeExists does, and an empty name leaves the linetype as it is.
+                    string linetypeName = string.Equals(templateLayer.LayerLineTypeName, "DASH", StringComparison.OrdinalIgnoreCase) ? "DASHED" : templateLayer.LayerLineTypeName;
+                    EnsureLinetypeExists(tr, db, linetypeName);
+                    if (!string.IsNullOrEmpty(linetypeName))
+                        entity.Linetype = ((LinetypeTable)tr.GetObject(db.LinetypeTableId, OpenMode.ForRead)).Has(linetypeName) ? linetypeName : "DASHED";
                 }
 
                 // The colour is also set directly on the entity, so it shows even when the
