@@ -81,23 +81,23 @@ namespace AutoCadPluginInstaller
             }
             else
             {
-                var luaContent = string.Empty;
+                var lspContent = string.Empty;
                 foreach (var oldLine in File.ReadAllLines(path, System.Text.Encoding.Default))
                 {
                     // Every line that mentions the add-in name is dropped, including user lines
                     // that only refer to it.
                     if (!oldLine.Contains("CyvoZa"))
                     {
-                        luaContent += oldLine;
-                        luaContent += "\r\n";
+                        lspContent += oldLine;
+                        lspContent += "\r\n";
                     }
                 }
 
                 // The new line goes last and has no trailing line break. The file stays in the
                 // local code page, with no byte-order mark.
-                luaContent += script;
+                lspContent += script;
 
-                File.WriteAllBytes(path, System.Text.Encoding.Default.GetBytes(luaContent));
+                File.WriteAllBytes(path, System.Text.Encoding.Default.GetBytes(lspContent));
             }
         }
 

@@ -24,19 +24,19 @@ public static class ConfigManager
     {
          // With no active document there is no editor, and a failure is then not shown.
          Autodesk.AutoCAD.EditorInput.Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
-        Assembly DLLDir = Assembly.GetExecutingAssembly(); // 获取当前执行的程序集
-        FileInfo info1 = new FileInfo(DLLDir.Location);
+        Assembly assembly = Assembly.GetExecutingAssembly(); // 获取当前执行的程序集
+        FileInfo dllFile = new FileInfo(assembly.Location);
         // The JSON file sits in the same folder as the executing DLL, not in a per-user folder.
-        String WorkPath = info1.DirectoryName + "\\ConfigManager.json";
+        String configPath = dllFile.DirectoryName + "\\ConfigManager.json";
         try
         {
             // A missing file is written out with the built-in defaults and then read back through
             // the same path as an existing file.
-            if (!File.Exists(WorkPath))
+            if (!File.Exists(configPath))
             {
-                CreateDefaultConfig(WorkPath);
+                CreateDefaultConfig(configPath);
             }
-            string jsonText = File.ReadAllText(WorkPath, Encoding.UTF8);
+            string jsonText = File.ReadAllText(configPath, Encoding.UTF8);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             // JavaScriptSerializer turns nested objects into Dictionary<string, object>, which is

@@ -287,8 +287,7 @@ public class MyCommands// CAD指令集
         try
         {
             // The form is closed whether or not the write to the drawing succeeded.
-            var b1 = Common.WriteDataToDwg();
-            if (b1)
+            if (Common.WriteDataToDwg())
             {
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n✅ 保存操作成功");
             }

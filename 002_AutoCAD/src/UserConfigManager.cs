@@ -21,13 +21,9 @@ public class UserConfigManager
 
     public UserConfigManager(string configPath = "\\PluginUserInfo.json")
     {
-        var DLLDir = Assembly.GetExecutingAssembly();
-        var info1 = new FileInfo(DLLDir.Location);
-        var temppath = Path.GetTempPath();
         // Plain concatenation: the default "\PluginUserInfo.json" is appended to a temp path that
         // already ends in a backslash, which gives a doubled separator that Windows accepts.
-        string WorkPath = temppath + configPath;
-        _configPath = WorkPath;
+        _configPath = Path.GetTempPath() + configPath;
         _config = new UserConfig();
         LoadConfig();
     }

@@ -29,15 +29,13 @@ namespace CadPin1
 
         public static string GetSpecifyKnowledgeDocuments(Dictionary<string, string> param)
         {
-            string postResult = HttpUtil.PostForm(baseUri + "/api/JdV2_Diagram/GetSpecifyKnowledgeDocuments", param);
-            return postResult;
+            return HttpUtil.PostForm(baseUri + "/api/JdV2_Diagram/GetSpecifyKnowledgeDocuments", param);
         }
 
 
         public static string CreateToKenSubProject(Dictionary<string, string> param)
         {
-            string postResult = HttpUtil.PostForm(baseUri + "/api//auth/token/stash", param);
-            return postResult;
+            return HttpUtil.PostForm(baseUri + "/api//auth/token/stash", param);
         }
 
         /// <summary>
@@ -51,8 +49,7 @@ namespace CadPin1
 
         public static string GetTrimmingDwg(Dictionary<string, string> param)
         {
-            string postResult = HttpUtil.PostForm(baseUri + "/api/Jz_DetailDrawing/GenerateAreaExampleDrawingPluginVersion", param);
-            return postResult;
+            return HttpUtil.PostForm(baseUri + "/api/Jz_DetailDrawing/GenerateAreaExampleDrawingPluginVersion", param);
         }
 
 
@@ -139,7 +136,7 @@ namespace CadPin1
 
  
         /// <summary>
-        /// 插入Dwb
+        /// 插入Dwg
         /// </summary>
         public static ApiResponse<string> InsertCurrentDwgEx(Dictionary<string, string> param)
         {

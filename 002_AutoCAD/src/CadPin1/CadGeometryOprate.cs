@@ -392,7 +392,7 @@ namespace CadPin1
                 }
 
                 // 按区域内的连续顶点拆分为多段
-                List<List<Point3d>> clippedSegments = ClipPolylineWithBulges(polyline, vertices, clipBoundary);
+                List<List<Point3d>> clippedSegments = ClipPolylineSegments(polyline, vertices, clipBoundary);
 
                 foreach (List<Point3d> segment in clippedSegments)
                 {
@@ -651,7 +651,7 @@ namespace CadPin1
         /// <summary>
         /// 裁剪带凸度的多段线
         /// </summary>
-        private static List<List<Point3d>> ClipPolylineWithBulges(Autodesk.AutoCAD.DatabaseServices.Polyline polyline, List<Point3d> vertices, Extents3d clipBoundary)
+        private static List<List<Point3d>> ClipPolylineSegments(Autodesk.AutoCAD.DatabaseServices.Polyline polyline, List<Point3d> vertices, Extents3d clipBoundary)
         {
             // The polyline argument is not read. Each segment is clipped to the region, so a part
             // starts or ends where a segment crosses the boundary.

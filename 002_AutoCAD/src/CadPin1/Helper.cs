@@ -679,19 +679,18 @@ namespace CadPin1
         /// </summary>
         private static void ImportTextStyles(Database sourceDb, Database targetDb)
         {
-            // The transaction named sourceTr runs on the target database, and tr runs on the
-            // source database. Cloned styles must be registered with the target's transaction.
-            using (Transaction sourceTr = targetDb.TransactionManager.StartTransaction())
+            // Cloned styles must be registered with the target's transaction.
+            using (Transaction targetTr = targetDb.TransactionManager.StartTransaction())
             {
-                TextStyleTable targetTextStyleTable = (TextStyleTable)sourceTr.GetObject(targetDb.TextStyleTableId, OpenMode.ForRead);
+                TextStyleTable targetTextStyleTable = (TextStyleTable)targetTr.GetObject(targetDb.TextStyleTableId, OpenMode.ForRead);
 
-                using (Transaction tr = sourceDb.TransactionManager.StartTransaction())
+                using (Transaction sourceTr = sourceDb.TransactionManager.StartTransaction())
                 {
-                    TextStyleTable sourceTextStyleTable = (TextStyleTable)tr.GetObject(sourceDb.TextStyleTableId, OpenMode.ForRead);
+                    TextStyleTable sourceTextStyleTable = (TextStyleTable)sourceTr.GetObject(sourceDb.TextStyleTableId, OpenMode.ForRead);
 
                     foreach (ObjectId styleId in sourceTextStyleTable)
                     {
-                        TextStyleTableRecord style = (TextStyleTableRecord)tr.GetObject(styleId, OpenMode.ForRead);
+                        TextStyleTableRecord style = (TextStyleTableRecord)sourceTr.GetObject(styleId, OpenMode.ForRead);
                         // Styles are matched by name, so a target style with the same name is kept
                         // and the source version is skipped.
                         if (!targetTextStyleTable.Has(style.Name))
@@ -701,14 +700,14 @@ namespace CadPin1
 
                             targetTextStyleTable.UpgradeOpen();
                             targetTextStyleTable.Add(cloneStyle);
-                            sourceTr.AddNewlyCreatedDBObject(cloneStyle, true);
+                            targetTr.AddNewlyCreatedDBObject(cloneStyle, true);
                         }
                     }
 
-                    tr.Commit();
+                    sourceTr.Commit();
                 }
 
-                sourceTr.Commit();
+                targetTr.Commit();
             }
         }
         public static string DownloadDwgFromUrl(string url, string localFilePath)

@@ -65,13 +65,13 @@ namespace MyAutoCADPlugin
             }
 
             //获取选了的实体信息
-            var eityInfo = AutoCAD.Service.Common.GetSelectEtity(doc);
-            if (string.IsNullOrEmpty(eityInfo))
+            var selectedDwgPath = AutoCAD.Service.Common.GetSelectEntity(doc);
+            if (string.IsNullOrEmpty(selectedDwgPath))
             {
                 return;
             }
 
-            var p2dUrl = AutoCAD.Service.Common.GenerateP2D(eityInfo);
+            var p2dUrl = AutoCAD.Service.Common.GenerateP2D(selectedDwgPath);
             if (string.IsNullOrEmpty(p2dUrl))
             {
                 return;
@@ -79,13 +79,13 @@ namespace MyAutoCADPlugin
 
             var majorCode = GetSelectedMajorCode();
             //加密token
-            var encryToken = AutoCAD.Service.Common.BuilEncrypted($"ParkingType={majorCode}" +
-                                          $"&patternType={1}" +
+            var sign = AutoCAD.Service.Common.BuildEncrypted($"ParkingType={majorCode}" +
+                                          "&patternType=1" +
                                           $"&PNo={AutoCAD.Service.Common.PNo}" +
                                           $"&Uid={AutoCAD.Service.Common.Uid}" +
                                           $"&Token={AutoCAD.Service.Common.AccessToken}&" +
                                           $"p2dUrl={p2dUrl}");
-            string url = "http://cloud.dev.example//fireFightingWebTwo/#/UploadFiles?" + encryToken;
+            string url = "http://cloud.dev.example//fireFightingWebTwo/#/UploadFiles?" + sign;
 
             _isServiceWindowOpen = true;
             btnSelectWindow.IsEnabled = false;

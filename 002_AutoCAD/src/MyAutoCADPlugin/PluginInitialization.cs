@@ -29,7 +29,7 @@ namespace MyAutoCADPlugin
 
             Application.Idle += OnApplicationIdle;
             _wsServer = new WebSocketJsonServer();
-            _wsServer.MessageReceived += _wsServer_MessageReceived; ;
+            _wsServer.MessageReceived += _wsServer_MessageReceived;
             _wsServer.Start(51200);
         }
 

@@ -148,19 +148,12 @@ namespace MyAutoCADPlugin
 
                 // 专业模块
                 RibbonPanelSource modulePanel = new RibbonPanelSource { Title = "" };
-                var moduleButton1 = CreateButtonWithBackground("消防喷淋", "Resource\\Icon\\sprinkler.svg", "FireSprinkler");
-                var moduleButton2 = CreateButtonWithBackground("气体灭火", "Resource\\Icon\\extinguishing.svg", "GasExtinguishing");
-                var moduleButton3 = CreateButtonWithBackground("强电消防", "Resource\\Icon\\lighting_evacuation.svg", "ElectricalFire");
-                var moduleButton4 = CreateButtonWithBackground("弱电消防", "Resource\\Icon\\firealarm.svg", "WeakCurrentFire");
-                var moduleButton5 = CreateButtonWithBackground("暖通消防", "Resource\\Icon\\pressurization.svg", "HVACFire");
-                var moduleButton6 = CreateButtonWithBackground("暖通空调", "Resource\\Icon\\ahu.svg", "HVAC");
-                
-                modulePanel.Items.Add(moduleButton1);
-                modulePanel.Items.Add(moduleButton2);
-                modulePanel.Items.Add(moduleButton3);
-                modulePanel.Items.Add(moduleButton4);
-                modulePanel.Items.Add(moduleButton5);
-                modulePanel.Items.Add(moduleButton6);
+                modulePanel.Items.Add(CreateModuleButton("消防喷淋", "Resource\\Icon\\sprinkler.svg", "FireSprinkler"));
+                modulePanel.Items.Add(CreateModuleButton("气体灭火", "Resource\\Icon\\extinguishing.svg", "GasExtinguishing"));
+                modulePanel.Items.Add(CreateModuleButton("强电消防", "Resource\\Icon\\lighting_evacuation.svg", "ElectricalFire"));
+                modulePanel.Items.Add(CreateModuleButton("弱电消防", "Resource\\Icon\\firealarm.svg", "WeakCurrentFire"));
+                modulePanel.Items.Add(CreateModuleButton("暖通消防", "Resource\\Icon\\pressurization.svg", "HVACFire"));
+                modulePanel.Items.Add(CreateModuleButton("暖通空调", "Resource\\Icon\\ahu.svg", "HVAC"));
                 
                 pluginTab.Panels.Add(new RibbonPanel { Source = modulePanel });
 
@@ -202,9 +195,9 @@ namespace MyAutoCADPlugin
         /// Every module button runs the AutoCAD command whose name is passed in, so commandName
         /// must match a registered command name exactly.
         /// </summary>
-        private static RibbonButton CreateButtonWithBackground(string text, string backgroundImage, string commandName)
+        private static RibbonButton CreateModuleButton(string text, string iconPath, string commandName)
         {
-            var button = new Autodesk.Windows.RibbonButton
+            return new Autodesk.Windows.RibbonButton
             {
                 Text = text,
                 ShowText = true,
@@ -214,11 +207,9 @@ namespace MyAutoCADPlugin
                     Application.DocumentManager.MdiActiveDocument?.SendStringToExecute(commandName + " ", true, false, false);
                 }),
                 Orientation = System.Windows.Controls.Orientation.Vertical,
-                Image = LoadSvgImage(backgroundImage, 32),
-                LargeImage = LoadSvgImage(backgroundImage, 32)
+                Image = LoadSvgImage(iconPath, 32),
+                LargeImage = LoadSvgImage(iconPath, 32)
             };
-            
-            return button;
         }
 
         /// <summary>
@@ -270,9 +261,7 @@ namespace MyAutoCADPlugin
                 }
     
                 // 3. 转换为ImageSource
-                ImageSource imageSource = new DrawingImage(drawingGroup);
-    
-                return imageSource;
+                return new DrawingImage(drawingGroup);
             }
             catch (System.Exception ex)
             {

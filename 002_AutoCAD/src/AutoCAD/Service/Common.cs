@@ -82,9 +82,8 @@ namespace AutoCAD.Service
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
-            Editor ed = doc.Editor;
 
-            // 3. 获取图纸路径和图纸名字
+            // 获取图纸路径和图纸名字
             FileName = db.Filename;
             FileInfo fi = new FileInfo(FileName);
 
@@ -152,12 +151,12 @@ namespace AutoCAD.Service
                 Path.GetDirectoryName(FileName),
                 Path.GetFileNameWithoutExtension(FileName) + "_Trimming_" + Guid.NewGuid().ToString("N") + Path.GetExtension(FileName));
 
-            var result = CadPin1.CadGeometryOprate.ClipToNewFileV2(doc.Database, point3Ds[0], point3Ds[1], false, trimmedFilePath);
+            CadPin1.CadGeometryOprate.ClipToNewFileV2(doc.Database, point3Ds[0], point3Ds[1], false, trimmedFilePath);
 
             return trimmedFilePath;
         }
         //获取选择的实体
-        public static string GetSelectEtity(Document doc)
+        public static string GetSelectEntity(Document doc)
         {
             string trimmedFilePath = Path.Combine(
     Path.GetDirectoryName(FileName),
@@ -194,9 +193,6 @@ namespace AutoCAD.Service
                     {
                         try
                         {
-                            // 创建 IdMapping 对象来跟踪复制
-                            IdMapping acIdMap = new IdMapping();
-
                             // 使用 Wblock 方法复制选择的对象，包括所有子对象
                             // 使用点 (0,0,0) 作为参考点
                             Point3d insertionPoint = new Point3d(0, 0, 0);
@@ -235,11 +231,10 @@ namespace AutoCAD.Service
         }
 
         // 无界面方法：选择并输出DWG文件（优化版）
-        public static bool GetSelectEtityV2(Document doc)
+        public static bool GetSelectEntityV2(Document doc)
         {
             // 获取当前文档和数据库
             Database db = doc.Database;
-            Document sourceDoc = doc;
             Editor ed = doc.Editor;
             try
             {
@@ -252,9 +247,6 @@ namespace AutoCAD.Service
                     {
                         try
                         {
-                            //创建 IdMapping 对象来跟踪复制
-                            IdMapping acIdMap = new IdMapping();
-
                             //使用 Wblock 方法复制选择的对象，包括所有子对象
                             //使用点 (0,0,0) 作为参考点
                             Point3d insertionPoint = new Point3d(0, 0, 0);
@@ -361,7 +353,7 @@ namespace AutoCAD.Service
 
         public static string CreateDwgAndP2d(Document doc)
         {
-            if (!GetSelectEtityV2(doc) || OutputDwg == null || OutputDwg.Equals(""))
+            if (!GetSelectEntityV2(doc) || OutputDwg == null || OutputDwg.Equals(""))
             {
                 return null;
             }
@@ -446,9 +438,9 @@ namespace AutoCAD.Service
                 Console.WriteLine("登录失败");
                 return false;
             }
-            JObject res1 = JwtDecoder.DecryptJWT(result.Data.AccessToken);
+            JObject payload = JwtDecoder.DecryptJWT(result.Data.AccessToken);
             Common.AccessToken = result.Data.AccessToken;
-            if (res1.TryGetValue("UserId", out JToken userId))
+            if (payload.TryGetValue("UserId", out JToken userId))
             {
                 Common.Uid = userId.ToString();
             }
@@ -465,8 +457,8 @@ namespace AutoCAD.Service
                     Console.WriteLine("登录失败");
                     return false;
                 }
-                JObject res1 = JwtDecoder.DecryptJWT(AccessToken);
-                if (res1.TryGetValue("UserId", out JToken userId))
+                JObject payload = JwtDecoder.DecryptJWT(AccessToken);
+                if (payload.TryGetValue("UserId", out JToken userId))
                 {
                     Common.Uid = userId.ToString();
                 }
@@ -479,11 +471,9 @@ namespace AutoCAD.Service
             }
 
         }
-        public static string BuilEncrypted(string data)
+        public static string BuildEncrypted(string data)
         {
-            string rC4Encrypt = RC4Helper.RC4Encrypt(data);
-            string url = $"sign={HttpUtility.UrlEncode(rC4Encrypt)}";
-            return url;
+            return $"sign={HttpUtility.UrlEncode(RC4Helper.RC4Encrypt(data))}";
         }
 
         public static string CreateSubProject()
@@ -520,7 +510,7 @@ namespace AutoCAD.Service
         }
         public static bool WriteDataToDwg()
         {
-            bool isWriteCAd = false;
+            bool isWritten = false;
             var resData = API.GetServiceData(new Dictionary<string, string> { { "PNo", Common.PNo } });
             if (resData != null)
             {
@@ -528,16 +518,16 @@ namespace AutoCAD.Service
                     || resData.PipeCurveInfos?.Count > 0
                     || resData.PositionDatas?.Count > 0)
                 {
-                    isWriteCAd = WriteAllEntitiesOptimized(resData);
+                    isWritten = WriteAllEntitiesOptimized(resData);
                 }
             }
-            return isWriteCAd;
+            return isWritten;
         }
 
         //保存数据到CAD，并关闭DF窗体
         public static bool SaveAndCloseForm()
         {
-            bool isWriteCAd = false;
+            bool isWritten = false;
             try
             {
                 var res = API.GetServiceData(new Dictionary<string, string> { { "PNo", Common.PNo } });
@@ -547,7 +537,7 @@ namespace AutoCAD.Service
                         || res.PipeCurveInfos?.Count > 0
                         || res.PositionDatas?.Count > 0)
                     {
-                        isWriteCAd = WriteAllEntitiesOptimized(res);
+                        isWritten = WriteAllEntitiesOptimized(res);
                     }
                 }
 
@@ -573,15 +563,15 @@ namespace AutoCAD.Service
             catch (Exception ex)
             {
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n 插入CAD失败");
-                return isWriteCAd;
+                return isWritten;
             }
-            return isWriteCAd;
+            return isWritten;
         }
 
         //保存数据到CAD，并关闭DF窗体（从服务器获取）
         public static bool SaveAndCloseFormEx()
         {
-            bool isWriteCAd = false;
+            bool isWritten = false;
             try
             {
                 var res = API.InsertCurrentDwgEx(new Dictionary<string, string> { { "PNo", Common.PNo }, { "FilePath", Common.CurrentFileName } });
@@ -598,9 +588,9 @@ namespace AutoCAD.Service
                     }
                     else
                     {
-                        downPath = ConfigManager.InsertCad + res.Data.Replace("C:\\iis\\fileserver\\", "/").Replace('\\', '/');;
+                        downPath = ConfigManager.InsertCad + res.Data.Replace("C:\\iis\\fileserver\\", "/").Replace('\\', '/');
                     }
-                    isWriteCAd = WriteAllEntitiesOptimizedEX(downPath);
+                    isWritten = WriteAllEntitiesOptimizedEX(downPath);
                 }
                 if (File.Exists(DownDwgPath))
                 {
@@ -629,9 +619,9 @@ namespace AutoCAD.Service
             catch (Exception ex)
             {
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n 插入CAD失败");
-                return isWriteCAd;
+                return isWritten;
             }
-            return isWriteCAd;
+            return isWritten;
         }
 
         public class ServiceDataResponse
@@ -858,9 +848,9 @@ namespace AutoCAD.Service
         {
             try
             {
-                long totalMilliseconds = DateTime.Now.ToFileTimeUtc();
-                string tiemstack = $"/#/login?patternType=1&timestack={totalMilliseconds}";
-                string url = ConfigManager.Login + tiemstack;
+                long fileTime = DateTime.Now.ToFileTimeUtc();
+                string loginPath = $"/#/login?patternType=1&timestack={fileTime}";
+                string url = ConfigManager.Login + loginPath;
                 form = CreateForm(url);
                 // 登录窗口打开期间不再重复打开，关闭后可再次打开
                 _isLoginWindowOpen = form != null;
@@ -868,8 +858,8 @@ namespace AutoCAD.Service
             }
             catch (Exception ex)
             {
-                Document ThisDrawing = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                ThisDrawing?.Editor.WriteMessage($"\n❌ 打开登录页面失败: {ex.Message}");
+                Document activeDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                activeDoc?.Editor.WriteMessage($"\n❌ 打开登录页面失败: {ex.Message}");
                 _currentCommandCallback?.Invoke(false);
                 ClearCommandContext();
                 _isLoginWindowOpen = false;
@@ -921,8 +911,8 @@ namespace AutoCAD.Service
             try
             {
 
-                string dataSign = $"ParkingType={parkingType}&patternType={1}&PNo={Common.PNo}&Uid={Common.Uid}&Token={Common.AccessToken}&p2dUrl={p2dUrl}";
-                string updatedSign = BuilEncrypted(dataSign);
+                string dataSign = $"ParkingType={parkingType}&patternType=1&PNo={Common.PNo}&Uid={Common.Uid}&Token={Common.AccessToken}&p2dUrl={p2dUrl}";
+                string updatedSign = BuildEncrypted(dataSign);
 
                 if (string.IsNullOrEmpty(updatedSign))
                     return null;
@@ -953,8 +943,8 @@ namespace AutoCAD.Service
             }
             catch (Exception ex)
             {
-                Document ThisDrawing = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                ThisDrawing?.Editor.WriteMessage($"\n❌ 构建URL失败: {ex.Message}");
+                Document activeDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                activeDoc?.Editor.WriteMessage($"\n❌ 构建URL失败: {ex.Message}");
                 return null;
             }
         }
@@ -1023,8 +1013,8 @@ namespace AutoCAD.Service
             }
             catch (Exception ex)
             {
-                Document ThisDrawing = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                ThisDrawing?.Editor.WriteMessage($"\n❌ 打开目标窗口失败: {ex.Message}");
+                Document activeDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                activeDoc?.Editor.WriteMessage($"\n❌ 打开目标窗口失败: {ex.Message}");
                 return false;
             }
         }

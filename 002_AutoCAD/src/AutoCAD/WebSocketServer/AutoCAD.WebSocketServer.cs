@@ -358,8 +358,7 @@ namespace AutoCAD.WebSocketServer
 
                 if (jsonString.Equals("ping"))
                 {
-                    var pongResponse = "pong";
-                    SendJsonToClient(clientId, pongResponse);
+                    SendJsonToClient(clientId, "pong");
                     return;
                 }
                 // 使用Newtonsoft.Json进行动态解析
