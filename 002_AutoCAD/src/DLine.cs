@@ -22,7 +22,7 @@ public class DLine : DEntityBase
 
         public double Length { get; set; }
 
-        // 新增：平台兼容字段
+        // 平台兼容字段
         public int BlockId { get; set; }  // 块ID（初始为0）
 
         public int LayerId { get; set; }  // 图层ID

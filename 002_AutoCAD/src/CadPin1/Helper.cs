@@ -507,7 +507,7 @@ namespace CadPin1
         }
 
         /// <summary>
-        /// 递归处理块中的文字对象 - 增强清理功能
+        /// 递归处理块中的文字对象
         /// </summary>
         private static void ProcessBlockForText(Transaction tr, Database db, ObjectId standardStyleId, ObjectId blockId)
         {
@@ -558,7 +558,7 @@ namespace CadPin1
 
                             attRef.DowngradeOpen();
                         }
-                        // 单行文字 - 增强清理
+                        // 单行文字
                         else if (entity is DBText dbText)
                         {
                             dbText.UpgradeOpen();
@@ -581,7 +581,7 @@ namespace CadPin1
 
                             dbText.DowngradeOpen();
                         }
-                        // 多行文字 - 增强清理
+                        // 多行文字
                         else if (entity is MText mText)
                         {
                             mText.UpgradeOpen();

@@ -67,7 +67,7 @@ namespace MyAutoCADPlugin
         {
             try
             {
-                // 关键修复：确保使用短路径或避免中文字符
+                // 确保使用短路径或避免中文字符
                 var cachePath = Path.GetTempPath();
                 var settings = new CefSettings
                 {

@@ -30,7 +30,7 @@ namespace AutoCAD.Service
 
         private static bool _isLoginWindowOpen = false;
 
-        // 新增：用于保存当前命令的上下文和回调
+        // 用于保存当前命令的上下文和回调
         private static Action<bool> _currentCommandCallback;
 
         private static int? _pendingParkingType;
@@ -50,7 +50,7 @@ namespace AutoCAD.Service
                 if (_accessToken != value)
                 {
                     _accessToken = value;
-                    // 🔥 只有在有回调等待时才执行命令
+                    // 只有在有回调等待时才执行命令
                     if (!string.IsNullOrEmpty(value) && _currentCommandCallback != null)
                     {
                         ExecutePendingCommand();
@@ -230,7 +230,7 @@ namespace AutoCAD.Service
             return trimmedFilePath;
         }
 
-        // 无界面方法：选择并输出DWG文件（优化版）
+        // 无界面方法：选择并输出DWG文件
         public static bool GetSelectEntityV2(Document doc)
         {
             // 获取当前文档和数据库
@@ -490,7 +490,7 @@ namespace AutoCAD.Service
             if (result.Code == -2)
             {
                 Logout();
-                // ✅ Token过期，通知功能区切换到未登录状态
+                // Token过期，通知功能区切换到未登录状态
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n Token已过期，请重新登录");
                 return "REQUIRE_LOGIN";
             }
@@ -952,7 +952,7 @@ namespace AutoCAD.Service
         public static void Logout()
         {
             {
-                // ✅ 通知功能区切换到未登录状态
+                // 通知功能区切换到未登录状态
                 EventAggregator.PublishUserInfoUpdated("未登录");
                 AccessToken = null;
                 Uid = "";
@@ -963,7 +963,7 @@ namespace AutoCAD.Service
         }
 
         /// <summary>
-        /// 🚀 重构后的OpenTargetForm方法，更好地处理异步登录回调
+        /// 打开目标窗口，处理异步登录回调
         /// </summary>
         private static bool OpenTargetForm(int parkingType, Document doc)
         {
@@ -1020,7 +1020,7 @@ namespace AutoCAD.Service
         }
 
         /// <summary>
-        /// 修改后的OpenFormOrLogin - 加入回调机制
+        /// 打开目标窗口，未登录时先登录，完成后回调
         /// parkingType=1: 地库消防喷淋 / parkingType=3: 地库消防通风
         /// </summary>
         public static void OpenFormOrLogin(int parkingType, Document doc, Action<bool> callback)
